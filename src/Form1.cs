@@ -263,7 +263,7 @@ namespace M2Switch
     #endregion
 
     [STAThread]
-    public static void main()
+    public static void Main()
     {
       Application.Run(new Form1());
     }
