@@ -95,8 +95,8 @@ int GetWindowLong(int hwnd, int index)
 int GetWindow(int Target, int Cmd)
 {
   Window owner = 0;
-  if (Cmd == GW_OWNER && !XGetTransientForHint(display(), Target, &owner))
-    owner = 0;
+  if (Cmd == GW_OWNER)
+    XGetTransientForHint(display(), Target, &owner);
   return (int)owner;
 }
 
