@@ -388,7 +388,10 @@ namespace M2Switch
       Rectangle r = new Rectangle(0, e.Index * lstProcesses.GetItemHeight(e.Index) - lstProcesses.TopIndex * lstProcesses.GetItemHeight(e.Index), 32, 32);
       g.DrawIcon(icon, r);
       // Text starts at x = 35, just right of the 32-pixel icon.
-      e.Graphics.DrawString(lstProcesses.Items[e.Index].ToString(), lstProcesses.Font, new SolidBrush(lstProcesses.ForeColor), 35, e.Index * lstProcesses.GetItemHeight(e.Index) - lstProcesses.TopIndex * lstProcesses.GetItemHeight(e.Index));
+      using (SolidBrush brush = new SolidBrush(lstProcesses.ForeColor))
+      {
+        e.Graphics.DrawString(lstProcesses.Items[e.Index].ToString(), lstProcesses.Font, brush, 35, e.Index * lstProcesses.GetItemHeight(e.Index) - lstProcesses.TopIndex * lstProcesses.GetItemHeight(e.Index));
+      }
     }
 
     private void lstProcesses_KeyUp(object sender, KeyEventArgs e)
