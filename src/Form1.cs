@@ -382,7 +382,7 @@ namespace M2Switch
       }
 
       Graphics g = e.Graphics;
-      Icon icon = (Icon)(oIcons[(int)e.Index]);
+      Icon icon = (Icon)oIcons[e.Index];
       // The item's top is its index times the item height minus the scrolled-off rows, e.g. index
       // 5 with TopIndex 2 and height 32 gives y = 96.
       Rectangle r = new Rectangle(0, e.Index * lstProcesses.GetItemHeight(e.Index) - lstProcesses.TopIndex * lstProcesses.GetItemHeight(e.Index), 32, 32);
@@ -409,7 +409,7 @@ namespace M2Switch
       // Nothing happens when no item is selected.
       if (lstProcesses.SelectedIndex != -1)
       {
-        IntPtr WinHwnd = (IntPtr)(oHWNDs[(int)lstProcesses.SelectedIndex]);
+        IntPtr WinHwnd = (IntPtr)oHWNDs[lstProcesses.SelectedIndex];
         // A minimized window is restored with OpenIcon; any other window is only brought to the
         // foreground.
         if (IsIconic(WinHwnd.ToInt32()) != 0)
