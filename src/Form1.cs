@@ -282,21 +282,20 @@ namespace M2Switch
       int iStyle;
       int iExStyle;
       IntPtr hWinHwnd = new System.IntPtr(winHwnd);
-      iStyle = GetWindowLong(hWinHwnd.ToInt32(), GWL_STYLE);
-      iExStyle = GetWindowLong(hWinHwnd.ToInt32(), GWL_EXSTYLE);
+      iStyle = GetWindowLong(winHwnd, GWL_STYLE);
+      iExStyle = GetWindowLong(winHwnd, GWL_EXSTYLE);
 
       // A window is listed only if it is visible, not a tool window and has no owner; windows with
       // an empty title are then skipped too, so every list entry has a title.
-      if ((iStyle & WS_VISIBLE) == WS_VISIBLE & !((iExStyle & WS_EX_TOOLWINDOW) == WS_EX_TOOLWINDOW) & GetWindow(hWinHwnd.ToInt32(), GW_OWNER) == 0)
+      if ((iStyle & WS_VISIBLE) == WS_VISIBLE & !((iExStyle & WS_EX_TOOLWINDOW) == WS_EX_TOOLWINDOW) & GetWindow(winHwnd, GW_OWNER) == 0)
       {
-        int iSizeWinText;
         // Titles longer than the buffer's capacity (100 characters including the terminator) are
         // truncated by GetWindowText.
         var sTitle = new StringBuilder(100);
         Icon icon;
         IntPtr HICON;
 
-        iSizeWinText = GetWindowText(hWinHwnd.ToInt32(), sTitle, sTitle.Capacity);
+        GetWindowText(winHwnd, sTitle, sTitle.Capacity);
 
         if (sTitle.ToString() == "")
         {
@@ -308,7 +307,7 @@ namespace M2Switch
         oHWNDs.Add(hWinHwnd);
         // The class icon is tried first, then WM_GETICON with ICON_BIG, and finally the stock
         // WinLogo icon, so oIcons always gains exactly one entry per listed window.
-        HICON = new System.IntPtr(GetClassLong(hWinHwnd.ToInt32(), GCL_HICON));
+        HICON = new System.IntPtr(GetClassLong(winHwnd, GCL_HICON));
         if (HICON.ToInt32() != 0)
         {
           icon = Icon.FromHandle(HICON);
@@ -316,7 +315,7 @@ namespace M2Switch
         }
         else
         {
-          HICON = new System.IntPtr(SendMessage(hWinHwnd.ToInt32(), WM_GETICON, ICON_BIG, IntPtr.Zero));
+          HICON = new System.IntPtr(SendMessage(winHwnd, WM_GETICON, ICON_BIG, IntPtr.Zero));
           System.Diagnostics.Trace.WriteLine("Alternate Icon :" + HICON.ToString());
           if (HICON.ToInt32() != 0)
           {
